@@ -2,6 +2,9 @@ namespace EmailSentry
 {
 	public sealed partial class RalteVan
 	{
+		internal global::Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+		internal global::Microsoft.Office.Interop.Outlook.Application Application;
+
 		[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
 		[global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
 		public RalteVan(global::Microsoft.Office.Tools.Outlook.Factory factory, global::System.IServiceProvider serviceProvider) :
@@ -142,5 +145,16 @@ namespace EmailSentry
 			this.CustomTaskPanes.Dispose();
 			base.OnShutdown();
 		}
+	}
+
+	internal sealed partial class Globals
+	{
+		private Globals()
+		{
+		}
+
+		internal static RalteVan RalteVan { get; set; }
+
+		internal static global::Microsoft.Office.Tools.Outlook.Factory Factory { get; set; }
 	}
 }

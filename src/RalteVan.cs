@@ -19,7 +19,6 @@ using System.Windows.Forms;
 using System.Xml;
 
 using Microsoft.Office.Interop.Outlook;
-using Office = Microsoft.Office.Core;
 using O = Microsoft.Office.Interop.Outlook;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools.Outlook;
@@ -1467,6 +1466,10 @@ namespace EmailSentry
 			}
 		}
 		
+		private void ThisAddIn_Startup(object sender, EventArgs e) {
+			Application.ItemSend += new ApplicationEvents_11_ItemSendEventHandler(Application_ItemSend);
+		}
+
 		private void ThisAddIn_Shutdown(object sender, EventArgs e) {
 		}
 		
@@ -1661,7 +1664,7 @@ namespace EmailSentry
 			string sURL = sAskURL
 				+ "?KEY=" + WebUtility.UrlEncode(sKey)
 				+ "&CHECKSUM=" + (string.IsNullOrEmpty(xmlPublicKey) ? "none" : WebUtility.UrlEncode(Encrypt(hmac, xmlPublicKey)))
-				+ "&EMAILADDRESS=" + WebUtility.UrlEncode (sPrimaryEmail)
+				+ "&EMAILADDRESS=" + WebUtility.UrlEncode (sUserAddress)
 				+ "&EMAIL=" + WebUtility.UrlEncode (sThisAddress)
 				+ "&UiD=" + WebUtility.UrlEncode(sUID)
 				+ "&MiD=" + WebUtility.UrlEncode(sMID)
@@ -1766,7 +1769,7 @@ namespace EmailSentry
 			// build the URL to send
 			string sURL = sAskURL
 				+ "?KEY=" + WebUtility.UrlEncode (sKey)
-				+ "&EMAILADDRESS=" + WebUtility.UrlEncode (sPrimaryEmail) 
+				+ "&EMAILADDRESS=" + WebUtility.UrlEncode (sUserAddress) 
 				+ "&EMAIL=" + WebUtility.UrlEncode (sThisAddress)
 				+ "&UiD=" + WebUtility.UrlEncode(sUID)
 				+ "&MiD=" + WebUtility.UrlEncode(sMID)
@@ -2368,7 +2371,7 @@ namespace EmailSentry
 		private String sVersion = "V02.14";
 		private static String sBuildDate = global::EmailSentry.Properties.Resources.BuildDate.TrimEnd (new char[] { '\r', '\n' });
 		private static String sHost = "www";
-		private static String sConfigURL = "https://" + sHost + ".mailcheck.example/ESGetConfig";
+		private static String sConfigURL = global::EmailSentry.Properties.Settings.Default.ConfigURL;
 		private static String sAskURL = "https://" + sHost + ".mailcheck.example/AskEmailSentry";
 		private String sMoreInfoURL = "https://" + sHost + ".mailcheck.example/EmailSentry/MoreInfo.html?";
 		private String xmlPublicKey;
@@ -2449,6 +2452,19 @@ namespace EmailSentry
 		private O.MailItem oMail;
 		private formForm form;
 		private object missing = Type.Missing;
+		private String sUID = String.Empty;
+		private String sMID = String.Empty;
+		private String sKey = String.Empty;
+		private String sUserAddress = String.Empty;
+		private String sDebugFile = String.Empty;
+		private String sResult = String.Empty;
+		private bool bDisabled = false;
+		private bool bFULLERRORS = false;
+		private bool bHideUID = false;
+		private bool bAutoEncrypt = false;
+		private int iHidePopUp = 0;
+		private int iWaitSec = 0;
+		private List<int> liFailedIndexes = new List<int> ();
 		#endregion
 	}
 }

@@ -11,5 +11,14 @@ namespace EmailSentry.Properties {
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.mailcheck.example/ESGetConfig")]
+        public string ConfigURL {
+            get {
+                return ((string)(this["ConfigURL"]));
+            }
+        }
     }
 }
