@@ -51,10 +51,9 @@ namespace EmailSentry
 				
 				//bad news, disable 
 				bDisabled = true;
-				// DateTime.MaxValue means the timed re-enable check in fvMainProcess never fires,
-				// so checking stays off until the add-in loads again and the field is
-				// reinitialised.
-				dtTurnBackOn = DateTime.MaxValue;
+				// Checking re-enables after TurnOffSec seconds, as the message says, or stays off
+				// until the add-in loads again when TurnOffSec is 0.
+				dtTurnBackOn = (lTurnOffSec > 0 ? DateTime.Now.AddSeconds(lTurnOffSec) : DateTime.MaxValue);
 			}
 		}
 		private void fvMainProcess(object oItem, ref bool bCancel) {
@@ -366,14 +365,15 @@ namespace EmailSentry
 					}
 				}
 
-				// Level 3 logs every recipient domain, skipped ones included, pairing results by
-				// position. A domain that was checked takes the result at the same index, a
-				// skipped one is logged as SKIP, and an index past the end of asResults gives N/A.
+				// Level 3 logs every recipient domain, skipped ones included. A domain that was
+				// checked takes the result at its own index among the checked domains, a skipped
+				// one is logged as SKIP, and an index past the end of asResults gives N/A.
 				for (int i=0; i < lsLoggedDomains.Count; i++) {
 					// replicate fbConfigFieldMatch(&lsSkipDomains)
-					if (lsRecipients.IndexOf (lsLoggedDomains [i]) >= 0) {
-						if (i < asResults.Length)
-							lsLoggedResults.Add (asResults [i]);
+					int ixChecked = lsRecipients.IndexOf (lsLoggedDomains [i]);
+					if (ixChecked >= 0) {
+						if (ixChecked < asResults.Length)
+							lsLoggedResults.Add (asResults [ixChecked]);
 						else 
 							lsLoggedResults.Add ("N/A");
 					} else {
@@ -987,6 +987,8 @@ namespace EmailSentry
 				form.buttonEncrypt.Text = T_Encrypt;
 			if (!string.IsNullOrEmpty (T_Send))
 				form.buttonSend.Text = T_Send;
+			if (!string.IsNullOrEmpty (T_TurnOff))
+				form.buttonTurnOff.Text = T_TurnOff;
 			
 			// Other Labels
 			if (!string.IsNullOrEmpty (T_CheckingRecipient))
@@ -1007,6 +1009,7 @@ namespace EmailSentry
 				form.labelTitle.Width = 417;
 				form.labelTitle.Left = 209;
 				form.pictureboxLogo.Visible = true;
+				form.pictureboxLogo.ImageLocation = T_LogoImageLocation;
 			}
 
 			// This is the gap between the Send and Encrypt buttons. Without an encrypt option,

@@ -40,6 +40,7 @@ while (true) {
 {
 	string sName = Path.GetFileName(request.Url.AbsolutePath);
 	if (request.HttpMethod == "GET") {
+		Console.WriteLine("get: " + request.Url.PathAndQuery);
 		string sFile = Path.Combine(sDir, sName);
 		return File.Exists(sFile) ? (200, File.ReadAllText(sFile)) : (404, "not found");
 	}
