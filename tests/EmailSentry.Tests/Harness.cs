@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -71,6 +72,48 @@ namespace EmailSentry.Tests
 	}
 
 	/// <summary>
+	/// The one thread that runs Windows Forms, as Outlook's does: Mono hands work between windows
+	/// through the thread that first used Windows Forms.
+	/// </summary>
+	public static class Ui
+	{
+		private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+
+		static Ui()
+		{
+			Thread thread = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+		}
+
+		public static void Run(Action action)
+		{
+			Exception error = null;
+			using (ManualResetEventSlim done = new ManualResetEventSlim()) {
+				work.Add(() => {
+					try { action(); } catch (Exception e) { error = e; }
+					done.Set();
+				});
+				Assert.True(done.Wait(60000), "Windows Forms did not finish");
+			}
+			if (error != null)
+				throw error;
+		}
+	}
+
+	/// <summary>A service that takes requests and never answers.</summary>
+	public sealed class Silent : IDisposable
+	{
+		private readonly System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+
+		public Silent() { listener.Start(); }
+
+		public string Url { get { return "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port + "/AskEmailSentry"; } }
+
+		public void Dispose() { listener.Stop(); }
+	}
+
+	/// <summary>
 	/// The add-in started as the stand-in Outlook starts it, and a person at the screen: each message
 	/// box is read and closed, and each dialog is handed to Act until it returns true. By default the
 	/// progress dialog is left to close by itself and the failures dialog gets Choice clicked.
@@ -83,12 +126,13 @@ namespace EmailSentry.Tests
 		public readonly List<string> Shown = new List<string>();
 		public string Choice = "buttonChange";
 		public formForm Dialog;
+		public System.Drawing.Color Bar;
 		public Func<formForm, bool> Act;
 		private readonly HashSet<Form> seen = new HashSet<Form>(), done = new HashSet<Form>();
 
 		public Outlook()
 		{
-			Host.Load();
+			Ui.Run(() => Host.Load());
 			Act = f => f.TopMost && Click(f, Choice);
 		}
 
@@ -109,16 +153,13 @@ namespace EmailSentry.Tests
 		{
 			string sResult = null;
 			// Timer ticks run inside the add-in's modal dialogs, as a person's clicks do.
-			Thread thread = new Thread(() => {
+			Ui.Run(() => {
 				using (var timer = new System.Windows.Forms.Timer { Interval = 50 }) {
 					timer.Tick += (s, e) => Watch();
 					timer.Start();
 					sResult = Host.Send(mail);
 				}
 			});
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.Start();
-			Assert.True(thread.Join(60000), "the send did not finish: " + string.Join(" | ", Shown));
 			return sResult;
 		}
 
@@ -137,6 +178,7 @@ namespace EmailSentry.Tests
 				if (seen.Add(f)) {
 					if (f.TopMost) {
 						Dialog = f;
+						Bar = f.Controls["progressbarPB"].ForeColor;
 						Shown.Add(f.richtextboxTB.Text);
 					} else {
 						f.FormClosing += (s, e) => Shown.Add(f.richtextboxTB.Text);
