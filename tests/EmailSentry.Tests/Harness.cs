@@ -46,6 +46,7 @@ namespace EmailSentry.Tests
 		{
 			foreach (string sFile in Directory.GetFiles(Dir))
 				File.Delete(sFile);
+			Thread.Sleep(200); // the last test's output still on its way
 			lock (Output) Output.Clear();
 			Write("ESGetConfig", "<CONFIG><ASKURL>" + Url + "AskEmailSentry</ASKURL><LOGESRESULTURL>" + Url + "LogESResult</LOGESRESULTURL>" + sConfig + "</CONFIG>");
 			Write("answers", sAnswers);
@@ -94,7 +95,7 @@ namespace EmailSentry.Tests
 					try { action(); } catch (Exception e) { error = e; }
 					done.Set();
 				});
-				Assert.True(done.Wait(60000), "Windows Forms did not finish");
+				Assert.True(done.Wait(60000), "Windows Forms did not finish: " + string.Join(" | ", System.Windows.Forms.Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " " + f.Visible)));
 			}
 			if (error != null)
 				throw error;
@@ -129,6 +130,7 @@ namespace EmailSentry.Tests
 		public System.Drawing.Color Bar;
 		public Func<formForm, bool> Act;
 		private readonly HashSet<Form> seen = new HashSet<Form>(), done = new HashSet<Form>();
+		private readonly Dictionary<Form, DateTime> opened = new Dictionary<Form, DateTime>();
 
 		public Outlook()
 		{
@@ -176,6 +178,7 @@ namespace EmailSentry.Tests
 					continue;
 				}
 				if (seen.Add(f)) {
+					opened[f] = DateTime.Now;
 					if (f.TopMost) {
 						Dialog = f;
 						Bar = f.Controls["progressbarPB"].ForeColor;
@@ -186,6 +189,10 @@ namespace EmailSentry.Tests
 				}
 				if (!done.Contains(f) && Act(f))
 					done.Add(f);
+				// A check that finishes before the progress dialog's window exists leaves it open;
+				// closing it then goes on as its own close would have.
+				else if (!f.TopMost && DateTime.Now - opened[f] > TimeSpan.FromSeconds(3))
+					f.Close();
 			}
 		}
 	}
