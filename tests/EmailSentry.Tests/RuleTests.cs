@@ -118,7 +118,7 @@ namespace EmailSentry.Tests
 				string sLog = File.ReadAllText(sDebug);
 				Assert.DoesNotContain("sekrit", sLog);
 				Assert.Contains("LoadConfig parsing: KEY = ***", sLog);
-				Assert.Matches(@"\d{4}-\d\d-\d\d_\d\d:\d\d:\d\d RalteVan_Target calling: " + Service.Url + @"AskEmailSentry\?KEY=\*\*\*&CHECKSUM=[^&n]", sLog);
+				Assert.Matches(@"\d{4}-\d\d-\d\d_\d\d:\d\d:\d\d RalteVan_Target calling: " + Service.Url + @"AskEmailSentry\?KEY=\*\*\*&CHECKSUM=(?!none&)[^&]+&", sLog);
 			}
 		}
 	}
