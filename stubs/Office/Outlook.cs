@@ -65,7 +65,6 @@ namespace Microsoft.Office.Interop.Outlook
 	{
 		private readonly List<AddressEntry> entries;
 		public AddressEntries(IEnumerable<AddressEntry> entries) { this.entries = entries.ToList(); }
-		public int Count { get { return entries.Count; } }
 		public IEnumerator GetEnumerator() { return entries.GetEnumerator(); }
 	}
 
