@@ -131,6 +131,8 @@ namespace EmailSentry
 				// given. It is not lowercased or tested against the skip list.
 				lsRecipients.Add (oMail.Subject.Substring(23));
 			}	
+			asRecipients = lsRecipients.ToArray();
+			asResults = new string[lsRecipients.Count];
 			if (lsRecipients.Count == 0) {
 				// they didn't have any recipients so don't do RalteVan stuff
 
@@ -143,8 +145,6 @@ namespace EmailSentry
 			}
 			fDebug("domains found: " + string.Join(", ", lsRecipients));
 	
-			asRecipients = lsRecipients.ToArray();
-			asResults = new string[lsRecipients.Count];
 
 			// New fancy form
 			form = fNewForm();
@@ -893,6 +893,7 @@ namespace EmailSentry
 					form.buttonDelete.Enabled = false;
 					form.buttonTurnOff.Visible = true;
 					form.buttonTurnOff.Enabled = true;
+					form.buttonTurnOff.Top = form.buttonDelete.Top;
 				}
 
 				form.richtextboxTB.Select(0, 0);

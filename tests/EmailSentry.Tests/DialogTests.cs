@@ -69,11 +69,12 @@ namespace EmailSentry.Tests
 		[Fact]
 		public void TurnOffTakesDeletesPlaceOnAServiceErrorAndLetsTheNextMailGoUnchecked()
 		{
-			Outlook outlook = Start("<T_TurnOff>Pause checks</T_TurnOff>", "buttonTurnOff");
-			bool bDeleteShown = true;
+			Outlook outlook = Start("<T_TurnOff>Pause checks</T_TurnOff><ENCRYPTOPTION>subject:/^/[secure] /</ENCRYPTOPTION>", "buttonTurnOff");
+			bool bDeleteShown = true, bInDeletesPlace = false;
 			string sTurnOff = null;
 			outlook.Act = f => {
 				bDeleteShown = f.Controls["buttonDelete"].Visible;
+				bInDeletesPlace = f.Controls["buttonTurnOff"].Bounds == f.Controls["buttonDelete"].Bounds && !f.Controls["buttonTurnOff"].Bounds.IntersectsWith(f.Controls["buttonSend"].Bounds);
 				sTurnOff = f.Controls["buttonTurnOff"].Text;
 				return f.TopMost && Outlook.Click(f, "buttonTurnOff");
 			};
@@ -82,6 +83,7 @@ namespace EmailSentry.Tests
 			Assert.Contains("****** EMAIL SECURITY CANNOT BE TESTED ******", outlook.Shown.Last());
 			Assert.Contains("TurnOff button to disable EmailSentry for 3:00 hours.", outlook.Shown.Last());
 			Assert.False(bDeleteShown);
+			Assert.True(bInDeletesPlace);
 			Assert.Equal("Pause checks", sTurnOff);
 			Assert.Contains("Result=TurnOff", service.Log(1)[0]);
 

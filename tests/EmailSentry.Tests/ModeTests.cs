@@ -90,7 +90,7 @@ namespace EmailSentry.Tests
 			Outlook outlook = Start("", "a.example EmailSentry Trial must be enabled\nb.example EmailSentry Account suspended\n");
 			bool bTrial = false;
 			outlook.Act = f => {
-				bTrial = f.linklabelExtra.Visible && f.linklabelExtra.Text == "Enable Trial";
+				bTrial = f.linklabelExtra.Visible && f.linklabelExtra.Text == "Enable Trial" && f.Controls["buttonTurnOff"].Visible && !f.linklabelExtra.Bounds.IntersectsWith(f.Controls["buttonTurnOff"].Bounds);
 				return f.TopMost && Outlook.Click(f, "buttonChange");
 			};
 			Assert.Equal("not sent", outlook.Send("To: p@a.example\n\n"));

@@ -34,6 +34,7 @@ namespace EmailSentry.Tests
 			Assert.Equal("sent", outlook.Send("To: a@inside.example\n\n"));
 			Assert.Equal(2, service.Asked().Length);
 			Assert.Contains("Result=AllSkip", service.Log(2)[1]);
+			Assert.EndsWith("&Recipients=,#1&Results=", service.Log(2)[1]);
 
 			Assert.Equal("sent", outlook.Send("To: b@pass.example, y@notlstest.mailcheck.example\nSubject: address.address.addressextra.example\n\n"));
 			Assert.Equal("These domains failed RalteVan:" + Environment.NewLine + "notlstest.mailcheck.example NotTested", outlook.Shown.Last());
