@@ -51,6 +51,7 @@ namespace EmailSentry
 				
 				//bad news, disable 
 				bDisabled = true;
+				bCancel = true;
 				// Checking re-enables after TurnOffSec seconds, as the message says, or stays off
 				// until the add-in loads again when TurnOffSec is 0.
 				dtTurnBackOn = (lTurnOffSec > 0 ? DateTime.Now.AddSeconds(lTurnOffSec) : DateTime.MaxValue);
@@ -180,7 +181,12 @@ namespace EmailSentry
 			// spawn background thread to do all the work
 			fDebug("starting RalteVan thread");
 			Thread tcheck_tls = new Thread(() => fRalteVan()) { Name = "RalteVan" };
-			tcheck_tls.Start();
+			// The progress dialog starts the check once its window exists, so that the check's
+			// close can't come before the window does.
+			if (iHidePopUp < 1)
+				form.Shown += (s, e) => tcheck_tls.Start();
+			else
+				tcheck_tls.Start();
 
 			// With iHidePopUp at 1 or more, no progress dialog is shown and the code goes straight
 			// on to wait for the background thread.
@@ -347,7 +353,7 @@ namespace EmailSentry
 				if (iStatLevel == 2) {
 					sURL += ",#" + oMail.Recipients.Count;
 				}
-				sURL = sURL + "&Results=" + string.Join (",", asResults);
+				sURL = sURL + "&Results=" + WebUtility.UrlEncode(string.Join (",", asResults));
 			}
 			else {
 				// Level 3 special behavior
@@ -384,7 +390,7 @@ namespace EmailSentry
 				sURL = sURL 
 					+ "&Recipients=" + WebUtility.UrlEncode(string.Join (",", lsLoggedDomains))
 					+ ",#" + oMail.Recipients.Count;
-				sURL = sURL + "&Results=" + string.Join (",", lsLoggedResults);
+				sURL = sURL + "&Results=" + WebUtility.UrlEncode(string.Join (",", lsLoggedResults));
 			}
 
 			int iRequest = 0;
@@ -857,7 +863,7 @@ namespace EmailSentry
 			form = fNewForm();
 
 			// problem with webservice
-			if (asResults[0] != T_OK && asResults[0] != T_FAIL && asResults[0] != T_TIMEOUT && asResults[0] != T_NOTTESTED) {
+			if (asResults[0] != null && asResults[0] != T_OK && asResults[0] != T_FAIL && asResults[0] != T_TIMEOUT && asResults[0] != T_NOTTESTED) {
 				// Only slot 0 is tested. Any text there other than the four status strings counts
 				// as a service error for the whole send, and the send stays cancelled.
 				fDebug("showing webservice error message:" + asResults[0]);
@@ -1071,6 +1077,8 @@ namespace EmailSentry
 			if ( sDebugFile == "Debug" ) {
 				return;
 			} else {
+				// Checking threads write at once in threaded mode, so they take turns at the file.
+				lock (oDebugLock)
 				using (StreamWriter sw = new StreamWriter(sDebugFile, true)) {
 					sw.WriteLine (DateTime.Now.ToString ("yyyy-MM-dd_HH:mm:ss") + " " + s);
 				}
@@ -1146,7 +1154,7 @@ namespace EmailSentry
 				// Only recipients whose domain is among the failed ones are rewritten, using the
 				// same "recipient:/pattern/replacement/" form as the subject option.
 				foreach (int iIndex in liFailedIndexes) {
-					if (sAddyParts [1].ToLower () == lsRecipients.ElementAt (iIndex)) {
+					if (sAddyParts [sAddyParts.Length - 1].ToLower () == lsRecipients.ElementAt (iIndex)) {
 						// just modify string rather than recreate each recipient
 						string sSubject = sAddress;
 						sAddress = Regex.Replace (sSubject, split [1], split [2]);
@@ -2461,6 +2469,7 @@ namespace EmailSentry
 		private String sKey = String.Empty;
 		private String sUserAddress = String.Empty;
 		private String sDebugFile = String.Empty;
+		private object oDebugLock = new object();
 		private String sResult = String.Empty;
 		private bool bDisabled = false;
 		private bool bFULLERRORS = false;

@@ -102,10 +102,11 @@ namespace EmailSentry.Tests
 			Assert.Equal("sent", Start("<ENCRYPTOPTION>Sensitivity:Private</ENCRYPTOPTION>", "buttonEncrypt").Send(Mail, out mail));
 			Assert.Equal(OlSensitivity.olPrivate, mail.Sensitivity);
 
-			Assert.Equal("sent", Start("<ENCRYPTOPTION>recipient:/fail\\.example$/secure.fail.example/</ENCRYPTOPTION>", "buttonEncrypt").Send(Mail, out mail));
+			// a distribution list, whose address has no '@', stays as it is
+			Assert.Equal("sent", Start("<ENCRYPTOPTION>recipient:/fail\\.example$/secure.fail.example/</ENCRYPTOPTION>", "buttonEncrypt").Send(Mail.Replace("Bcc: eve@pass.example", "Bcc: eve@pass.example, Team: fred@pass.example;"), out mail));
 			Assert.Equal("anna@pass.example; carl@secure.fail.example", mail.To);
 			Assert.Equal("dora@secure.fail.example", mail.CC);
-			Assert.Equal("eve@pass.example", mail.BCC);
+			Assert.Equal("eve@pass.example; Team", mail.BCC);
 		}
 
 		[Fact]

@@ -114,6 +114,31 @@ namespace EmailSentry.Tests
 		public void Dispose() { listener.Stop(); }
 	}
 
+	/// <summary>A service on 127.0.0.1:8644 that gives every request the same answer.</summary>
+	public sealed class Answering : IDisposable
+	{
+		public const string Url = "http://127.0.0.1:8644/AskEmailSentry";
+		private readonly System.Net.HttpListener listener = new System.Net.HttpListener();
+
+		public Answering(string sAnswer)
+		{
+			listener.Prefixes.Add("http://127.0.0.1:8644/");
+			listener.Start();
+			new Thread(() => {
+				try {
+					while (true) {
+						System.Net.HttpListenerContext context = listener.GetContext();
+						byte[] data = System.Text.Encoding.UTF8.GetBytes(sAnswer);
+						context.Response.OutputStream.Write(data, 0, data.Length);
+						context.Response.Close();
+					}
+				} catch (Exception) { }
+			}) { IsBackground = true }.Start();
+		}
+
+		public void Dispose() { listener.Close(); }
+	}
+
 	/// <summary>
 	/// The add-in started as the stand-in Outlook starts it, and a person at the screen: each message
 	/// box is read and closed, and each dialog is handed to Act until it returns true. By default the
@@ -130,7 +155,6 @@ namespace EmailSentry.Tests
 		public System.Drawing.Color Bar;
 		public Func<formForm, bool> Act;
 		private readonly HashSet<Form> seen = new HashSet<Form>(), done = new HashSet<Form>();
-		private readonly Dictionary<Form, DateTime> opened = new Dictionary<Form, DateTime>();
 
 		public Outlook()
 		{
@@ -178,7 +202,6 @@ namespace EmailSentry.Tests
 					continue;
 				}
 				if (seen.Add(f)) {
-					opened[f] = DateTime.Now;
 					if (f.TopMost) {
 						Dialog = f;
 						Bar = f.Controls["progressbarPB"].ForeColor;
@@ -189,10 +212,6 @@ namespace EmailSentry.Tests
 				}
 				if (!done.Contains(f) && Act(f))
 					done.Add(f);
-				// A check that finishes before the progress dialog's window exists leaves it open;
-				// closing it then goes on as its own close would have.
-				else if (!f.TopMost && DateTime.Now - opened[f] > TimeSpan.FromSeconds(3))
-					f.Close();
 			}
 		}
 	}

@@ -71,16 +71,27 @@ namespace EmailSentry.Tests
 
 			Assert.Equal(new[] { "a.example,b.example", "c.example,d.example", "none.example" }, service.Asked());
 			Assert.Equal("These domains failed RalteVan:" + Environment.NewLine + "b.example FAIL" + Environment.NewLine + "none.example NotTested", outlook.Shown.Last());
+
+			// a reply that leaves out the first domain fails it
+			using (new Answering("<RalteVans><RalteVan><eMailAddress>b.example</eMailAddress><ConfidenceFactor>95</ConfidenceFactor></RalteVan></RalteVans>")) {
+				outlook = Start("<ASKURL>" + Answering.Url + "</ASKURL><CHECKMULTI>2,,</CHECKMULTI>");
+
+				Assert.Equal("not sent", outlook.Send("To: p@a.example, q@b.example\n\n"));
+				Assert.Equal("These domains failed RalteVan:" + Environment.NewLine + "a.example ", outlook.Shown.Last());
+			}
 		}
 
 		[Fact]
-		public void ParallelModeAsksEachDomainOnItsOwn()
+		public void ParallelModeAsksEachDomainOnItsOwnAndItsThreadsShareTheDebugFile()
 		{
-			Outlook outlook = Start("<CHECKMULTI>9,,9</CHECKMULTI><CHECKPARALLEL>2,2,4</CHECKPARALLEL>");
+			// sixteen threads write the debug file at once, then one more
+			string[] asDomains = Enumerable.Range(10, 16).Select(i => "p" + i + ".example").ToArray();
+			Outlook outlook = Start("<CHECKMULTI>99,,99</CHECKMULTI><CHECKPARALLEL>2,16,17</CHECKPARALLEL><DEBUGFILE>" + System.IO.Path.Combine(service.Dir, "debug.txt") + "</DEBUGFILE>",
+				Answers + string.Concat(asDomains.Select(s => s + " 95\n")));
 
-			Assert.Equal("not sent", outlook.Send("To: p@a.example, q@b.example, r@c.example\n\n"));
+			Assert.Equal("not sent", outlook.Send("To: q@b.example, " + string.Join(", ", asDomains.Select(s => "r@" + s)) + "\n\n"));
 
-			Assert.Equal(new[] { "a.example", "b.example", "c.example" }, service.Asked().OrderBy(s => s));
+			Assert.Equal(new[] { "b.example" }.Concat(asDomains), service.Asked().OrderBy(s => s));
 			Assert.Equal("These domains failed RalteVan:" + Environment.NewLine + "b.example FAIL", outlook.Shown.Last());
 		}
 
@@ -134,7 +145,7 @@ namespace EmailSentry.Tests
 			MailItem broken = new MailItem();
 			broken.Recipients.Add(new Recipient(new AddressEntry(null, "SMTP", null), 1));
 
-			Assert.Equal("sent", outlook.Send(broken));
+			Assert.Equal("not sent", outlook.Send(broken));
 			Assert.Contains("Please send a picture of this to your IT department.", outlook.Shown.Single());
 			Assert.Contains("It will re-enable in 0:00 hours.", outlook.Shown.Single());
 			Assert.Equal("sent", outlook.Send("To: q@b.example\n\n"));
