@@ -53,7 +53,7 @@ namespace EmailSentry
         this.buttonSend.TabIndex = 10;
         this.buttonSend.Text = "&Send This Email Anyway";
         this.buttonSend.UseVisualStyleBackColor = true;
-        this.buttonSend.Click += new System.EventHandler(this.Button3_Click);
+        this.buttonSend.Click += new System.EventHandler(this.buttonSend_Click);
         // 
         // buttonDelete
         // 
@@ -65,7 +65,7 @@ namespace EmailSentry
         this.buttonDelete.TabIndex = 9;
         this.buttonDelete.Text = "&Delete This Email";
         this.buttonDelete.UseVisualStyleBackColor = true;
-        this.buttonDelete.Click += new System.EventHandler(this.Button2_Click);
+        this.buttonDelete.Click += new System.EventHandler(this.buttonDelete_Click);
         // 
         // progressbarPB
         // 
@@ -75,7 +75,7 @@ namespace EmailSentry
         this.progressbarPB.Size = new System.Drawing.Size(608, 29);
         this.progressbarPB.Step = 1;
         this.progressbarPB.TabIndex = 11;
-        this.progressbarPB.Click += new System.EventHandler(this.ProgressBar1_Click);
+        this.progressbarPB.Click += new System.EventHandler(this.progressbarPB_Click);
         // 
         // labelTitle
         // 
@@ -99,7 +99,7 @@ namespace EmailSentry
         this.buttonChange.TabIndex = 8;
         this.buttonChange.Text = "&Change This Email";
         this.buttonChange.UseVisualStyleBackColor = true;
-        this.buttonChange.Click += new System.EventHandler(this.Button1_Click);
+        this.buttonChange.Click += new System.EventHandler(this.buttonChange_Click);
         // 
         // linklabelMoreInformation
         // 
@@ -173,7 +173,7 @@ namespace EmailSentry
         this.buttonEncrypt.Text = "&Encrypt This Email";
         this.buttonEncrypt.UseVisualStyleBackColor = true;
         this.buttonEncrypt.Visible = false;
-        this.buttonEncrypt.Click += new System.EventHandler(this.Button4_Click);
+        this.buttonEncrypt.Click += new System.EventHandler(this.buttonEncrypt_Click);
         // 
         // buttonTurnOff
         // 
@@ -188,7 +188,7 @@ namespace EmailSentry
         this.buttonTurnOff.Text = "&Turn Off EmailSentry (Send All Emails)";
         this.buttonTurnOff.UseVisualStyleBackColor = true;
         this.buttonTurnOff.Visible = false;
-        this.buttonTurnOff.Click += new System.EventHandler(this.button1_Click_1);
+        this.buttonTurnOff.Click += new System.EventHandler(this.buttonTurnOff_Click);
         // 
         // formForm
         // 

@@ -38,31 +38,31 @@ namespace EmailSentry
             StartPosition = FormStartPosition.CenterParent;
         }
 
-        private void Button1_Click(object sender, EventArgs e)
+        private void buttonChange_Click(object sender, EventArgs e)
         {
             gbChange = true;
             Close();
         }
 
-        private void Button2_Click(object sender, EventArgs e)  // Delete
+        private void buttonDelete_Click(object sender, EventArgs e)
         {
             gbDelete = true;
             Close();
         }
 
-        private void Button4_Click(object sender, EventArgs e) // Encrypt
+        private void buttonEncrypt_Click(object sender, EventArgs e)
         {
             gbEncrypt = true;   // Not used here but in EmailSentry
             Close();
         }
 
-        private void Button3_Click(object sender, EventArgs e) // Send
+        private void buttonSend_Click(object sender, EventArgs e)
         {
             gbSend = true;
             Close();
         }
 
-        private void ProgressBar1_Click(object sender, EventArgs e)
+        private void progressbarPB_Click(object sender, EventArgs e)
         {
         }
 
@@ -99,7 +99,7 @@ namespace EmailSentry
         {
         }
 
-        private void button1_Click_1(object sender, EventArgs e)
+        private void buttonTurnOff_Click(object sender, EventArgs e)
         {
             // Unlike the other handlers this does not call Close. The button's DialogResult of
             // Ignore closes the form when it is shown with ShowDialog.
