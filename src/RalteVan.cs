@@ -151,7 +151,7 @@ namespace EmailSentry
 			form = fNewForm();
 			// One progress step per domain. Multi mode resets the maximum to 100.
 			form.progressbarPB.Value = 0;
-			form.progressbarPB.Maximum = ((ICollection<string>)lsRecipients).Count ();
+			form.progressbarPB.Maximum = lsRecipients.Count;
 			form.progressbarPB.Step = 1;
 			
 			// spawn background thread to enable Send button after waitsec
@@ -404,8 +404,7 @@ namespace EmailSentry
 		private void fvSet_TLS_Version(){
 			// use all the most current TLS value possible
 		     try {
-				// this is Tls, Tls11, Tls12, and Tls13
-				ServicePointManager.SecurityProtocol = (SecurityProtocolType)(192 | 768 | 3072 | 12288);
+				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 			}
 			catch (NotSupportedException) {
 				// Assigning a protocol the runtime doesn't support throws NotSupportedException,
@@ -523,10 +522,9 @@ namespace EmailSentry
 		       try {
 			   // Prefers the SMTP address from the MAPI property. If it is missing, empty, or the
 			   // read throws, Recipient.Address is used instead.
-			   PropertyAccessor propertyAccessor = recipient.PropertyAccessor;
-			   string x500addr = propertyAccessor.GetProperty ("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString ();
-			   if (! string.IsNullOrEmpty (x500addr))
-				sEmail = x500addr;
+			   string sSMTP = recipient.PropertyAccessor.GetProperty ("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString ();
+			   if (! string.IsNullOrEmpty (sSMTP))
+				sEmail = sSMTP;
 		       } catch {
 		       	 // go on with sEmail as is
 		       }
@@ -1156,10 +1154,10 @@ namespace EmailSentry
 				foreach (int iIndex in liFailedIndexes) {
 					if (sAddyParts [sAddyParts.Length - 1].ToLower () == lsRecipients.ElementAt (iIndex)) {
 						// just modify string rather than recreate each recipient
-						string sSubject = sAddress;
-						sAddress = Regex.Replace (sSubject, split [1], split [2]);
+						string sOldAddress = sAddress;
+						sAddress = Regex.Replace (sOldAddress, split [1], split [2]);
 
-						fDebug ("rewrote Domain: " + sSubject + "\tto: " + sAddress);
+						fDebug ("rewrote Domain: " + sOldAddress + "\tto: " + sAddress);
 						break;
 					}
 				}
@@ -1209,7 +1207,7 @@ namespace EmailSentry
 				string[] sub = s.Split ('=');
 				if (sub.Length < 2) {
 					fDebug("removing duplicate arg: " + sub[0]);
-					dups[sub[0]] = (string)null;
+					dups[sub[0]] = null;
 				}
 				else {
 					dups[sub[0]] = sub[1];
@@ -1662,8 +1660,7 @@ namespace EmailSentry
 			// @doc EmailSentry HMAC is the MD5 hash of the address, UiD, MiD and time
 
 			// get the current date and time in epoch seconds
-			DateTimeOffset epochNow = DateTimeOffset.UtcNow;
-			long epochSeconds = epochNow.ToUnixTimeSeconds();
+			long epochSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			
 			byte[] utf8Data = Encoding.GetEncoding("UTF-8").GetBytes(sThisAddress+sUID+sMID+epochSeconds.ToString());
 			// The checksum is the MD5 of address, UID, MID and Unix time concatenated, written as
@@ -1773,8 +1770,7 @@ namespace EmailSentry
 
 			// build the cryptographic digest
 			// epoch should never be a negative number here, but use data types for UnixTimeSeconds anyway
-			DateTimeOffset epochNow = DateTimeOffset.UtcNow;
-			long epochSeconds = epochNow.ToUnixTimeSeconds ();
+			long epochSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds ();
 			byte[] utf8Data = Encoding.GetEncoding("UTF-8").GetBytes(sThisAddress+sUID+sMID+epochSeconds.ToString());
 			string hmac = ByteArrayToString(new MD5CryptoServiceProvider().ComputeHash(utf8Data));
 			
@@ -1939,8 +1935,8 @@ namespace EmailSentry
 				// through one.
 				Uri uriProxied = WebRequest.DefaultWebProxy.GetProxy (new Uri (sURL));
 
-				if (sURL != uriProxied.AbsoluteUri.ToString ()) {
-					fDebug ("FetchURL: " + fsHideKey (sURL) + Environment.NewLine + "via: " + uriProxied.AbsoluteUri.ToString ());
+				if (sURL != uriProxied.AbsoluteUri) {
+					fDebug ("FetchURL: " + fsHideKey (sURL) + Environment.NewLine + "via: " + uriProxied.AbsoluteUri);
 				} else {
 					fDebug ("FetchURL: " + fsHideKey (sURL));
 				}
@@ -2310,7 +2306,7 @@ namespace EmailSentry
 					return null;
 				// The exponent length is read as a single byte, so only short-form lengths are
 				// handled.
-				int expbytes = (int)reader.ReadByte();        // should only need one byte for actual exponent data (for all useful values)
+				int expbytes = reader.ReadByte();        // should only need one byte for actual exponent data (for all useful values)
 				byte[] exponent = reader.ReadBytes(expbytes);
 
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
