@@ -31,7 +31,7 @@ namespace EmailSentry.Tests
 			Assert.Equal("not sent", outlook.Send("To: y@b.example\n\n"));
 
 			Assert.Equal(new[] { "b.example", "b.example" }, service.Asked());
-			Assert.Single(outlook.Shown.Where(s => s == "Welcome to EmailSentry"));
+			Assert.Single(outlook.Shown, s => s == "Welcome to EmailSentry");
 			string[] asGets = service.Output.Where(s => s != null && s.StartsWith("get: ")).ToArray();
 			Assert.Equal("get: /ESGetConfig?TYPE=Sentry&EMAILADDRESS=me%40home.example&USERNAME=" + Environment.UserName.ToUpper() + "&MACHINENAME=" + Environment.MachineName.ToUpper(), asGets[0]);
 			Assert.Equal(new[] { "get: /nested", "get: /popup" }, asGets.Skip(1));
