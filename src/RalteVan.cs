@@ -2170,10 +2170,10 @@ namespace EmailSentry
 				// converts to RSAParameter behind the scenes, too
 				publicKey.FromXmlString (publicKeyString);
 				
-				byte[] encryptedData = Encoding.UTF8.GetBytes (dataToEncrypt);
+				byte[] bytesToEncrypt = Encoding.UTF8.GetBytes (dataToEncrypt);
 				// PKCS#1 v1.5 padding limits the input to the key size in bytes minus 11, so a
 				// 32-character checksum fits any key of 512 bits or more.
-				return Convert.ToBase64String(publicKey.Encrypt(encryptedData, RSAEncryptionPadding.Pkcs1));
+				return Convert.ToBase64String(publicKey.Encrypt(bytesToEncrypt, RSAEncryptionPadding.Pkcs1));
 			}
 		}
 
